@@ -210,7 +210,7 @@ namespace TorvaRia
             if (0 != (oldValueInt - fMin) % fStep)
             {
                 int mod = (oldValueInt - fMin) % fStep;
-                oldValueInt -= (mod + 1);
+                oldValueInt -= mod;
                 oldValueInt = Math.Max(oldValueInt, fMin);
             }
 
@@ -218,7 +218,7 @@ namespace TorvaRia
 
             // Stepping from the special value enters the range at an end: up gives fMin, down
             // gives fMax.
-            if (hasSpecialValue && (fSpecialValueInt == oldValueInt))
+            if (hasSpecialValue && (fSpecialValueInt == ParseIncValue(oldValue)))
             {
                 newValueInt = positiveDirection ? fMin : fMax;
             }

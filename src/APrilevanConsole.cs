@@ -275,6 +275,13 @@ namespace TorvaRia
       }
     }
 
+    [STAThread]
+    static void Main(string[] args)
+    {
+      SetDdbRef(new ADdb(null));
+      ShowStartupText(true);
+    }
+
     public static void SetDdbRef(ADdb ddbRef)
     {
       sDdb = ddbRef;

@@ -68,10 +68,10 @@ namespace TorvaRia
 
         public override int ResolveIndex(int value)
         {
-            // The value must lie within min..max and be a whole number of steps away from fMax.
+            // The value must lie within min..max and be a whole number of steps away from fMin.
             // Example: min 0, max 100, step 10 gives index 3 for 30, while 35 or 110 throw. A zero
             // step makes the modulo throw DivideByZeroException.
-            if ((fMin > value) || (fMax < value) || (0 != (((fMax - value) % fStep))))
+            if ((fMin > value) || (fMax < value) || (0 != (((value - fMin) % fStep))))
             {
                 throw new Exception(String.Format("Illegal value on {0} axis: \"{1}\".", Name, value));
             }

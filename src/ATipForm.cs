@@ -5,7 +5,6 @@
  */
 using System;
 using System.Windows.Forms;
-using Talbetro.MapperLib;
 using System.Drawing;
 
 namespace TorvaRia

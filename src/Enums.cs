@@ -20,6 +20,7 @@ namespace TorvaRia
 		VersionNumber,
 		Char, /* used for 16-bytes long strings.  trailing null-termination is implied! */
 		Bytes,
+		MapNumber,
 	}
 
 	/* we need to encode this difference since the file save/open mechanism is map-specific, not section-specific */
@@ -50,6 +51,7 @@ namespace TorvaRia
 	{
 		Default, /* same as white */
 		GoodAverage, /* AKA green */
+		Disabled, /* no AFR data */
 	}
 	
 	public enum IoGroup
