@@ -44,7 +44,6 @@ namespace TorvaRia
                 {
                     OfflineMode = true;
                     LastErrorMsg = e.Message;
-                    ResetPortSettings();
                     return;
                 }
 

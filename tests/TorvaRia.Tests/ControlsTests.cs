@@ -16,7 +16,7 @@ namespace TorvaRia.Tests
                 OnMouseMove(new MouseEventArgs(down ? MouseButtons.Left : MouseButtons.None, 0, at.X, at.Y, 0));
             }
 
-            public void Click(Point at)
+            public void ClickAt(Point at)
             {
                 OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
                 OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0));
@@ -70,11 +70,11 @@ namespace TorvaRia.Tests
                 {
                     Point up = new Point(example.CutTime.Location.X + 4, example.CutTime.Location.Y - 4);
                     Point down = new Point(example.CutTime.Location.X + 4, example.CutTime.Location.Y + 36);
-                    example.Click(up);
-                    example.Click(up);
+                    example.ClickAt(up);
+                    example.ClickAt(up);
                     Assert.Equal(10, example.Map.CutTimeTable.GetCellByIndex(0, 0));
                     Assert.Equal("10ms", example.CutTime.GetText(example.CutTime.Id, example.CutTime));
-                    example.Click(down);
+                    example.ClickAt(down);
                     Assert.Equal(5, example.Map.CutTimeTable.GetCellByIndex(0, 0));
                 }
             });
@@ -96,7 +96,7 @@ namespace TorvaRia.Tests
                     Assert.Equal(HitTestState.Pressed, example.Button.HitTestState);
                     Assert.Equal(Color.FromArgb(40, 40, 80), example.Draw().GetPixel(inside.X, inside.Y));
                     Assert.Equal(0, example.Clicks);
-                    example.Click(inside);
+                    example.ClickAt(inside);
                     Assert.Equal(1, example.Clicks);
                 }
             });
