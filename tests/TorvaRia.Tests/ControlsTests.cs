@@ -43,8 +43,6 @@ namespace TorvaRia.Tests
             return count;
         }
 
-        private static Color Background(Example example) { return example.BackColor; }
-
         [Fact]
         public void TextIsDrawnInPlainAndWideFonts()
         {
@@ -53,7 +51,7 @@ namespace TorvaRia.Tests
                 using (Example example = new Example())
                 {
                     Bitmap drawn = example.Draw();
-                    Assert.InRange(CountPixels(drawn, example.PlainText.Bounds, Background(example)),
+                    Assert.InRange(CountPixels(drawn, example.PlainText.Bounds, example.BackColor),
                         0, example.PlainText.Bounds.Width * example.PlainText.Bounds.Height - 50);
                     // "14.7": four 18 by 28 glyphs, each white but for a 2-pixel margin.
                     Assert.Equal(4 * 14 * 24, CountPixels(drawn, example.WideText.Bounds, Color.White));
@@ -112,13 +110,13 @@ namespace TorvaRia.Tests
                     Bitmap drawn = example.Draw();
                     // One direction at 50 % of 120 pixels from y 20: the lower half.
                     Assert.Equal(Color.FromArgb(60, 170, 60).ToArgb(), drawn.GetPixel(310, 110).ToArgb());
-                    Assert.Equal(Background(example).ToArgb(), drawn.GetPixel(310, 70).ToArgb());
+                    Assert.Equal(example.BackColor.ToArgb(), drawn.GetPixel(310, 70).ToArgb());
                     // Two directions at -40 % of 200 pixels: from the middle line 40 pixels down.
                     Color arrow = Color.FromArgb(200, 120, 40);
                     Assert.Equal(arrow.ToArgb(), drawn.GetPixel(370, 125).ToArgb());
                     Assert.Equal(arrow.ToArgb(), drawn.GetPixel(370, 155).ToArgb());
-                    Assert.Equal(Background(example).ToArgb(), drawn.GetPixel(370, 115).ToArgb());
-                    Assert.Equal(Background(example).ToArgb(), drawn.GetPixel(370, 165).ToArgb());
+                    Assert.Equal(example.BackColor.ToArgb(), drawn.GetPixel(370, 115).ToArgb());
+                    Assert.Equal(example.BackColor.ToArgb(), drawn.GetPixel(370, 165).ToArgb());
                 }
             });
         }
