@@ -331,8 +331,9 @@ namespace TorvaRia
         // Write all of it.
         ProcessIo();
 
-        // Mark it as that we have written to the device.
-        for (int i = 0; i < length; i++) fDeviceBytes[ioGroup][offset + i] = tmpWriteBytes[i];
+        // Mark it as that we have written to the device, unless writes are still pending.
+        if (0 == fPendingWrites.Count)
+          for (int i = 0; i < length; i++) fDeviceBytes[ioGroup][offset + i] = tmpWriteBytes[i];
       }
     }
 

@@ -90,7 +90,7 @@ namespace TorvaRia
                 }
                 else if (sHoveredTicks >= kTicksBeforeShowTip)
                 {
-                    Point displayLocation = activeForm.PointToScreen(sCurrentHoveredItem.Location);
+                    Point displayLocation = sCurrentHoveredItem.fContainer.PointToScreen(sCurrentHoveredItem.Location);
                     ATipForm.ShowTip(activeForm, displayLocation, sCurrentHoveredItem.TipText);
                 }
             }

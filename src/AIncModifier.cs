@@ -216,9 +216,10 @@ namespace TorvaRia
 
             int newValueInt;
 
-            // Stepping from the special value enters the range at an end: up gives fMin, down
-            // gives fMax.
-            if (hasSpecialValue && (fSpecialValueInt == ParseIncValue(oldValue)))
+            // Stepping from the special value or its text enters the range at an end: up gives
+            // fMin, down gives fMax, so a blank AfrInput steps to "11.0" or "16.0".
+            if (hasSpecialValue &&
+                ((fSpecialValueInt == ParseIncValue(oldValue)) || (fSpecialValueStr == oldValue)))
             {
                 newValueInt = positiveDirection ? fMin : fMax;
             }
@@ -341,7 +342,7 @@ namespace TorvaRia
             "", "", "", "", 109);
 
         private static AIncModifier sInstAfrOutput = new AIncModifier(1, 0, 250, 1, true,
-            "", "", "", "", 109);
+            "", "", "", null, 0);
 
         private static AIncModifier sInstFuelAdd = new AIncModifier(1, -63, 63, 0, true,
             "+", "-", "%", null, 0);

@@ -100,7 +100,9 @@ namespace TorvaRia
 		public void SetValue(int percent)
 		{
 			fTargetDisplayPercent = percent;
-			fCurrentDisplayPercent += (fTargetDisplayPercent - fCurrentDisplayPercent) / 2;
+			/* each call moves the display half way to the target, by at least one point, so it reaches it */
+			int gap = fTargetDisplayPercent - fCurrentDisplayPercent;
+			fCurrentDisplayPercent += (gap + Math.Sign(gap)) / 2;
 			Invalidate();
 		}
 

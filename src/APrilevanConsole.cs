@@ -150,7 +150,7 @@ namespace TorvaRia
         {
           string section = groups[1];
           string val;
-          sDdb.Read(section, out val);
+          sDdb.Read(GetSect(section), out val);
           Console.WriteLine("{0}: \"{1}\"", section, val);
         }
         else if (nextCmd.StartsWith("edit "))
@@ -216,7 +216,10 @@ namespace TorvaRia
       while (true)
       {
         Console.Write("\nZ-Fi>");
-        string nextCmd = Console.ReadLine().Trim();
+        string nextCmd = Console.ReadLine();
+        // the input has ended
+        if (null == nextCmd) break;
+        nextCmd = nextCmd.Trim();
 
         // support repeated commands
         if ("" == nextCmd && "" != lastCmd)

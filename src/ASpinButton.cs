@@ -181,10 +181,10 @@ namespace TorvaRia
         private void RefreshChildLocations()
         {
             // The up arrow's bottom edge sits on the spinner's top edge and the down arrow starts
-            // 32 pixels below it. Example: location (10, 100) with a 20-pixel-high arrow puts the
-            // up arrow at (10, 80) and the down arrow at (10, 132).
+            // 32 pixels plus HeightInc below it. Example: location (10, 100) with a 20-pixel-high
+            // arrow and HeightInc 8 puts the up arrow at (10, 80) and the down arrow at (10, 140).
             fButtonUp.Location = new Point(Location.X, Location.Y - fButtonUp.Size.Height);
-            fButtonDown.Location = new Point(Location.X, Location.Y + fSpacing);
+            fButtonDown.Location = new Point(Location.X, Location.Y + fSpacing + fHeightInc);
         }
 
         /// <summary>

@@ -63,15 +63,17 @@ namespace TorvaRia
 				}
 
 				byte [] fileBuf = null;
+				List<byte[]> fileBufs = new List<byte[]>();
 				foreach (string id in ddbIds)
 				{
 					fileBuf = new byte[fMap.SymbolTable.GetMapPosById(id).Length];
 					if (fileBuf.Length != s.Read(fileBuf, 0, fileBuf.Length))
 					{ throw new Exception(string.Format("Failed to read map from file: \"{0}\".", fileName)); }
-					
-					/* write to ddb */
-					fMap.Ddb.Write(fileBuf, id);
-				}				
+					fileBufs.Add(fileBuf);
+				}
+
+				/* write to ddb once the whole file is read */
+				for (int i = 0; i < ddbIds.Length; i++) fMap.Ddb.Write(fileBufs[i], ddbIds[i]);
 			}
 			
 			fLastFileName[mapFileType] = Path.GetFileName(fileName);

@@ -20,7 +20,7 @@ namespace TorvaRia.Tests
             try
             {
                 APrilevanConsole.SetDdbRef(new ADdb(null));
-                Assert.Throws<NullReferenceException>(() => APrilevanConsole.ShowStartupText(true));
+                APrilevanConsole.ShowStartupText(true);
             }
             finally
             {

@@ -74,6 +74,10 @@ namespace TorvaRia.Tests
                     Assert.Equal("10ms", example.CutTime.GetText(example.CutTime.Id, example.CutTime));
                     example.ClickAt(down);
                     Assert.Equal(5, example.Map.CutTimeTable.GetCellByIndex(0, 0));
+                    // A taller spinner moves its down arrow with its bottom edge.
+                    example.CutTime.HeightInc = 20;
+                    example.ClickAt(new Point(down.X, down.Y + 20));
+                    Assert.Equal(0, example.Map.CutTimeTable.GetCellByIndex(0, 0));
                 }
             });
         }
@@ -117,6 +121,9 @@ namespace TorvaRia.Tests
                     Assert.Equal(arrow.ToArgb(), drawn.GetPixel(370, 155).ToArgb());
                     Assert.Equal(example.BackColor.ToArgb(), drawn.GetPixel(370, 115).ToArgb());
                     Assert.Equal(example.BackColor.ToArgb(), drawn.GetPixel(370, 165).ToArgb());
+                    // Each further call halves the gap, down to the last point: the whole gauge.
+                    for (int i = 0; i < 10; i++) example.Gauge.SetValue(100);
+                    Assert.Equal(Color.FromArgb(60, 170, 60).ToArgb(), example.Draw().GetPixel(310, 20).ToArgb());
                 }
             });
         }

@@ -78,6 +78,9 @@ namespace TorvaRia.Tests
             Assert.Equal("Off", AIncModifier.InstTcTrim.Inc("5", true));
             Assert.Equal("-5", AIncModifier.InstTcTrim.Inc("Off", true));
             Assert.Equal("5", AIncModifier.InstTcTrim.Inc("Off", false));
+            Assert.Equal("11.0", AIncModifier.InstAfrInput.Inc("", true));
+            Assert.Equal("16.0", AIncModifier.InstAfrInput.Inc("", false));
+            Assert.Equal("10.9", AIncModifier.InstAfrOutput.Inc("11.0", false));
 
             Assert.Equal("", AIncModifier.InstFuelAdd.ToString(0));
             Assert.Equal(0, AIncModifier.InstFuelAdd.ParseValue(""));
