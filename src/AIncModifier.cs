@@ -358,7 +358,7 @@ namespace TorvaRia
             "", "ERR:-", "", null, 0);
 
         private static AIncModifier sInstTcTrim = new AIncModifier(1, -5, 5, 0, false,
-            "", "-", "", "Off", -9);
+            "", "-", "", "Off", (int)TcTrimByGear.Off);
 
         private static AIncModifier sInstCutLevel = new AIncModifier(1, 0, 10, 0, true,
             "", "", "", null, 0);

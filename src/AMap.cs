@@ -564,17 +564,17 @@ namespace TorvaRia
             int rpmIndex, tpsIndex, gearIndex;
             GetCurrentOperatingPoint(out rpmIndex, out tpsIndex, out gearIndex);
 
-            int throttleSwitch;
-            fDdb.Read("s.trim_switch", out throttleSwitch);
-            if (-6 == throttleSwitch || 127 == throttleSwitch)
+            int trimSwitch;
+            fDdb.Read("s.trim_switch", out trimSwitch);
+            if ((int)TcAdjust.Off1 == trimSwitch || (int)TcAdjust.Off2 == trimSwitch)
             {
-                throttleSwitch = 0;
+                trimSwitch = 0;
             }
 
             int trimValue = TcTrimTable.GetCellByIndex(0, gearIndex);
-            if (-9 == trimValue) trimValue = 0;
+            if ((int)TcTrimByGear.Off == trimValue) trimValue = 0;
 
-            int total = trimValue + throttleSwitch + TcAdjustTable.GetCellByIndex(rpmIndex, tpsIndex);
+            int total = trimValue + trimSwitch + TcAdjustTable.GetCellByIndex(rpmIndex, tpsIndex);
             return Math.Max(0, Math.Min(10, total));
         }
 
