@@ -319,21 +319,21 @@ namespace TorvaRia
             {
                 if (MapSpecific.MapBytes == mapSpecific) continue;
 
-                string ksymbolTableEntry = GetSectionByMapSpecific(mapSpecific);
+                string section = GetSectionByMapSpecific(mapSpecific);
                 object mapComponent = GetInstanceVarByMapSpecific(mapSpecific);
 
                 if (IsTable(mapSpecific))
                 {
-                    WriteTable(ksymbolTableEntry, (ATable)mapComponent);
+                    WriteTable(section, (ATable)mapComponent);
                 }
                 else if (IsString(mapSpecific))
                 {
-                    fDdb.Write((string)mapComponent, ksymbolTableEntry);
+                    fDdb.Write((string)mapComponent, section);
                 }
                 else
                 {
                     // other one is Byte
-                    fDdb.Write(new byte[] { (byte)(int)mapComponent }, ksymbolTableEntry);
+                    fDdb.Write(new byte[] { (byte)(int)mapComponent }, section);
                 }
             }
         }
@@ -344,14 +344,14 @@ namespace TorvaRia
             {
                 if (MapSpecific.MapBytes == mapSpecific) continue;
 
-                string ksymTableEntry = GetSectionByMapSpecific(mapSpecific);
+                string section = GetSectionByMapSpecific(mapSpecific);
                 if (IsTable(mapSpecific))
                 {
-                    ReadTable(ksymTableEntry, (ATable)GetInstanceVarByMapSpecific(mapSpecific));
+                    ReadTable(section, (ATable)GetInstanceVarByMapSpecific(mapSpecific));
                 }
                 else if (MapSpecific.MapName == mapSpecific)
                 {
-                    fDdb.Read(ksymTableEntry, out fMapName);
+                    fDdb.Read(section, out fMapName);
                 }
                 else
                 {
@@ -374,8 +374,8 @@ namespace TorvaRia
 
             AMapPosition mapPos = fDdb.SymbolTable.GetMapPosById(section);
             int[] sizes = mapPos.ArraySizes;
-            byte[] scrambledValues;
-            fDdb.Read(section, out scrambledValues);
+            byte[] sectionBytes;
+            fDdb.Read(section, out sectionBytes);
 
             // we always have a first axis, plus one dimension for each "map" element - array size - 1
             if (sizes.Length == 2)
@@ -394,10 +394,10 @@ namespace TorvaRia
                 {
                     for (int curXAxisPos = 1; curXAxisPos < xAxisSize; curXAxisPos++)
                     {
-                        int actualIndexX = curYAxisPos - 1;
-                        int actualIndexY = curXAxisPos - 1;
-                        int rawValue = fDdb.ProcessSignBit(section, scrambledValues[curXAxisPos * yAxisSize + curYAxisPos]);
-                        table.SetCellByIndex(actualIndexY, actualIndexX, rawValue);
+                        int row = curYAxisPos - 1;
+                        int col = curXAxisPos - 1;
+                        int rawValue = fDdb.ProcessSignBit(section, sectionBytes[curXAxisPos * yAxisSize + curYAxisPos]);
+                        table.SetCellByIndex(col, row, rawValue);
                     }
                 }
             }
@@ -405,7 +405,7 @@ namespace TorvaRia
             {
                 for (int curPos = 1; curPos <= table.YAxis.GetSize(); curPos++)
                 {
-                    table.SetCellByIndex(0, curPos - 1, fDdb.ProcessSignBit(section, scrambledValues[curPos]));
+                    table.SetCellByIndex(0, curPos - 1, fDdb.ProcessSignBit(section, sectionBytes[curPos]));
                 }
             }
             else
@@ -421,7 +421,7 @@ namespace TorvaRia
 
             AMapPosition mapPos = fDdb.SymbolTable.GetMapPosById(section);
             int[] sizes = mapPos.ArraySizes;
-            byte[] scrambledValues = new byte[mapPos.Length];
+            byte[] sectionBytes = new byte[mapPos.Length];
 
             if (sizes.Length == 2)
             {
@@ -439,10 +439,10 @@ namespace TorvaRia
                 {
                     for (int curXAxisPos = 1; curXAxisPos < xAxisSize; curXAxisPos++)
                     {
-                        int actualIndexX = curYAxisPos - 1;
-                        int actualIndexY = curXAxisPos - 1;
-                        scrambledValues[curXAxisPos * yAxisSize + curYAxisPos] =
-                            (byte)table.GetCellByIndex(actualIndexY, actualIndexX);
+                        int row = curYAxisPos - 1;
+                        int col = curXAxisPos - 1;
+                        sectionBytes[curXAxisPos * yAxisSize + curYAxisPos] =
+                            (byte)table.GetCellByIndex(col, row);
                     }
                 }
             }
@@ -450,7 +450,7 @@ namespace TorvaRia
             {
                 for (int curPos = 1; curPos <= table.YAxis.GetSize(); curPos++)
                 {
-                    scrambledValues[curPos] = (byte)table.GetCellByIndex(0, curPos - 1);
+                    sectionBytes[curPos] = (byte)table.GetCellByIndex(0, curPos - 1);
                 }
             }
             else
@@ -458,7 +458,7 @@ namespace TorvaRia
                 throw new Exception("Unable to handle an array with dimensions > 2.");
             }
 
-            fDdb.Write(scrambledValues, section);
+            fDdb.Write(sectionBytes, section);
 
         }
 

@@ -82,11 +82,11 @@ namespace TorvaRia
 		
 		public void SaveMap(IWin32Window owner, MapFileType mapFileType)
 		{
-			string [] ddbFileNames;
+			string [] ddbIds;
 			string fileExt = null;
 			string desc = null;
 			
-			GetFileTypeInfo(mapFileType, out ddbFileNames, out fileExt, out desc);
+			GetFileTypeInfo(mapFileType, out ddbIds, out fileExt, out desc);
 						
 			using (SaveFileDialog f = new SaveFileDialog())
 			{
@@ -101,9 +101,9 @@ namespace TorvaRia
 						fs.Write(new byte[] { kMagicNum }, 0, 1);
 						
 						byte [] buf = null;
-						foreach (string fileName in ddbFileNames)
+						foreach (string id in ddbIds)
 						{
-							fMap.Ddb.Read(fileName, out buf);
+							fMap.Ddb.Read(id, out buf);
 							fs.Write(buf, 0, buf.Length);
 						}
 					}	
