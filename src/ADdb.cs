@@ -233,10 +233,8 @@ namespace TorvaRia
       WriteInt16ToBytes(offset, cmd, 1);
       cmd[3] = (byte) bytes.Length;
 
-      int cs = 4;
-
       // build single array
-      bytes.CopyTo(cmd, cs);
+      bytes.CopyTo(cmd, 4);
 
       return cmd;
     }
@@ -360,7 +358,7 @@ namespace TorvaRia
       if (bytes.Length != mapPos.Length)
       {
         throw new Exception(string.Format("Expected storage of size {0} for {1}, but found size {2}.",
-          mapPos.Length, section.ToString(), bytes.Length));
+          mapPos.Length, section, bytes.Length));
       }
 
       Write(bytes, mapPos.Start, mapPos.IoGroup);
@@ -412,7 +410,7 @@ namespace TorvaRia
     {
       if (ASimulationParser.IsSimulationActive() && ASimulationParser.OverrideResult(section, out intValue)) return;
 
-      byte[] bytes = new byte[1];
+      byte[] bytes;
       Read(section, out bytes);
       intValue = ProcessSignBit(section, bytes[0]);
     }
@@ -576,8 +574,8 @@ namespace TorvaRia
     {
       byte[] versionBytes;
       Read("v", out versionBytes);
-      UInt16 fourByteInt = (UInt16)((versionBytes[0] << 8) + versionBytes[1]);
-      return ((double) fourByteInt / 100.0).ToString("0.00");
+      UInt16 versionNumber = (UInt16)((versionBytes[0] << 8) + versionBytes[1]);
+      return (versionNumber / 100.0).ToString("0.00");
     }
   }
 }

@@ -36,7 +36,7 @@ namespace TorvaRia
                 return (DiagnosticCode.AfrPresent == code || DiagnosticCode.AfrReady == code);
             }
 
-            byte[] bytes = { 0 };
+            byte[] bytes;
             fDdb.Read("s.diagnostic_code", out bytes);
             return (0 != ((byte)code & bytes[0]));
         }
@@ -51,7 +51,7 @@ namespace TorvaRia
                 return (InstalledFeature.FuelMap_QuickShift_TractionCtrl_Diagnostics == feature);
             }
 
-            byte[] featureCode = new byte[fDdb.SymbolTable.GetMapPosById("p.device_type").Length];
+            byte[] featureCode;
             fDdb.Read("p.device_type", out featureCode);
 
             return (featureCode[0] == (int)feature);
@@ -755,7 +755,7 @@ namespace TorvaRia
         {
             string mapSection = GetSectionByMapSpecific(MapSpecific.MapBytes);
             AMapPosition mapPos = fDdb.SymbolTable.GetMapPosById(mapSection);
-            byte[] mapData = new byte[(int)mapPos.Length];
+            byte[] mapData = new byte[mapPos.Length];
             fDdb.Write(mapData, mapSection);
             ReadMap();
         }

@@ -64,7 +64,7 @@ namespace TorvaRia
 			if (false == fCharBmps.ContainsKey(c))
 			{
 				/* try to find the image for this character, renaming it if it has a different name in the resource file */
-				string charName = c.ToString();
+				string charName = c;
 				if ("%" == charName) charName = "percent";
 				else if ("." == charName) charName = "dot";
 				else if ("," == charName) charName = "comma";
