@@ -98,14 +98,14 @@ namespace TorvaRia
       fProcessingIo = true;
       try
       {
-        long m = fComPort.GetMsTickCount();
+        long lastIoTime = fComPort.GetMsTickCount();
         Queue<AMapPosition>[] queues = new Queue<AMapPosition>[] { fPendingReads, fPendingWrites };
         foreach (Queue<AMapPosition> queue in queues)
         {
           bool reading = queue == fPendingReads;
           while (0 < queue.Count && !AComPort.OfflineMode)
           {
-            if (500 < fComPort.GetMsTickCount() - m && fComPort.ReconnectDialog != null)
+            if (500 < fComPort.GetMsTickCount() - lastIoTime && fComPort.ReconnectDialog != null)
               fComPort.ReconnectDialog.ShowConnectingIndicator();
             bool successful;
             AMapPosition pos = queue.Peek();
@@ -136,7 +136,7 @@ namespace TorvaRia
                 // wait for command to process, otherwise we get checksum failures for immediate reads
                 System.Threading.Thread.Sleep(10);
               }
-              m = fComPort.GetMsTickCount();
+              lastIoTime = fComPort.GetMsTickCount();
             }
             catch
             {
@@ -157,7 +157,7 @@ namespace TorvaRia
             else
             {
               if (fComPort.ReconnectDialog != null) fComPort.ReconnectDialog.ShowConnectingIndicator();
-              long timeSinceGoodIo = fComPort.GetMsTickCount() - m;
+              long timeSinceGoodIo = fComPort.GetMsTickCount() - lastIoTime;
               if (5000 < timeSinceGoodIo)
               {
                 fComPort.Disconnect();
@@ -546,13 +546,13 @@ namespace TorvaRia
       get { return fSymbolTable; }
     }
 
-    public void WriteSerialNumber(string p)
+    public void WriteSerialNumber(string serialNumber)
     {
-      p = p.Trim();
+      serialNumber = serialNumber.Trim();
       byte[] bytes = new byte[4];
-      bytes[0] = byte.Parse(p.Substring(0, 2));
-      bytes[1] = byte.Parse(p.Substring(2, 2));
-      int littleNum = int.Parse(p.Substring(4, 5));
+      bytes[0] = byte.Parse(serialNumber.Substring(0, 2));
+      bytes[1] = byte.Parse(serialNumber.Substring(2, 2));
+      int littleNum = int.Parse(serialNumber.Substring(4, 5));
       bytes[2] = (byte)(littleNum & 0xFF);
       bytes[3] = (byte)((littleNum & 0xFF00) >> 8);
 
