@@ -200,15 +200,13 @@ namespace TorvaRia
       {
         for (int groupIndex = 0; groupIndex < arr.Length; groupIndex++)
         {
+          int readLen = length > maxDataSize ? maxDataSize : length;
+          arr[groupIndex] = new AMapPosition(offset, readLen, ioGroup, null);
+          length -= readLen;
+          offset += readLen;
+          if (0 > length)
           {
-            int readLen = length > maxDataSize ? maxDataSize : length;
-            arr[groupIndex] = new AMapPosition(offset, readLen, ioGroup, null);
-            length -= readLen;
-            offset += readLen;
-            if (0 > length)
-            {
-              throw new Exception(string.Format("Data failed internal consistency check: {0}", length));
-            }
+            throw new Exception(string.Format("Data failed internal consistency check: {0}", length));
           }
         }
       }
