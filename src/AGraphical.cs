@@ -82,15 +82,15 @@ namespace TorvaRia
             {
                 try
                 {
-                    String prefix = (HitTestState.Normal) == state ? "" : state.ToString();
-                    String normalId = "images.AutoElements." + fId + prefix + ".png";
+                    String stateSuffix = (HitTestState.Normal) == state ? "" : state.ToString();
+                    String resourceName = "images.AutoElements." + fId + stateSuffix + ".png";
                     // defaultId keeps the name of the first state tried, so the image finally
                     // found is passed to SetBmpResOverride under the originally requested name.
                     if (null == defaultId)
                     {
-                        defaultId = normalId;
+                        defaultId = resourceName;
                     }
-                    Bitmap image = AResourceLib.LoadBmpFromRes(normalId);
+                    Bitmap image = AResourceLib.LoadBmpFromRes(resourceName);
                     AResourceLib.SetBmpResOverride(defaultId, image);
                     return image;
                 }

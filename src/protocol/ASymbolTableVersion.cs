@@ -17,24 +17,24 @@ namespace TorvaRia.protocol
             // first line is header - start iterating from 2nd line (index=1).
             for (int ii = 1; ii < lines.Length; ii++)
             {
-                string[] stuff = lines[ii].Split(new char[] { '\t' });
-                if (stuff.Length < 6)
+                string[] columns = lines[ii].Split(new char[] { '\t' });
+                if (columns.Length < 6)
                 {
                     continue; // not enough matching columns
                 }
-                string firmVersion = stuff[0];
-                string stVersion = stuff[1];
-                string stFileName = stuff[2];
-                string minFirmVersion = stuff[3];
-                string maxFirmVersion = stuff[4];
-                string avrDevice = stuff[5];
+                string firmVersion = columns[0];
+                string stVersion = columns[1];
+                string stFileName = columns[2];
+                string minFirmVersion = columns[3];
+                string maxFirmVersion = columns[4];
+                string avrDevice = columns[5];
                 // limit search to matching versions
                 if (firmVersion.Trim() == fFirmwareVersion.ToString() || "*" == firmVersion)
                 {
                     if (stVersion.Trim() == fSymbolTableVersion.ToString() || (fSymbolTableVersion == 0 && "" == stVersion))
                     {
-                        string[] lines2 = ASecureFile.ReadAllLines("ST" + stFileName);
-                        fSymbolTable = new ASymbolTable(lines2);
+                        string[] symbolTableLines = ASecureFile.ReadAllLines("ST" + stFileName);
+                        fSymbolTable = new ASymbolTable(symbolTableLines);
                         return;
                     }
                 }
