@@ -154,7 +154,7 @@ namespace TorvaRia
             bool isMouseOver = Bounds.Contains(mousePos) && mousePos != new Point(0, 0);
 
             HitTestState oldHitTestState = fHitTestState;
-            if (Visible && isMouseOver == true &&
+            if (Visible && isMouseOver &&
                 !String.IsNullOrEmpty(fTipText))
             {
                 sCurrentHoveredItem = this;
@@ -197,7 +197,7 @@ namespace TorvaRia
                     sCurrentPushedButton = this;
                     fPressed = true;
                 }
-                else if (null == sCurrentPushedButton && !fPressed && isMouseOver != false)
+                else if (null == sCurrentPushedButton && !fPressed && isMouseOver)
                 {
                     fHitTestState = HitTestState.MouseOver;
                 }
